@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 using System.Linq;
 
-namespace NetAclChecker
+namespace ElbeRo.Utils
 {
     public static class NetAclChecker
     {

@@ -91,7 +91,7 @@ namespace ElbeRo.Cryptography
             if (Handler == IntPtr.Zero)
                 return;
 
-            CryptoApi.CryptDestroyKey(Handler);
+            CryptoApi.CryptDestroyHash(Handler);
             handler = IntPtr.Zero;
 
             disposed = true;

@@ -139,8 +139,7 @@ namespace ElbeRo.Services
             // A result of zero or one byte counts as no certificate.
             if (cert.Length <= 1)
                 return "Сертификат не найден";
-            var certificate = new X509Certificate2();
-            certificate.Import(cert);
+            var certificate = new X509Certificate2(cert);
             // Gives "subject, issuer (expiry)" with the date in the current culture's short
             // format.
             return certificate.Subject + ", " + certificate.Issuer + " (" + certificate.NotAfter.ToShortDateString() + ")";
