@@ -75,7 +75,7 @@ namespace ElbeRo.Utils
 
                 if (!isContainsDomain)
                 {
-                    File.AppendAllLines(filePath, new[] { "127.0.0.1 signer.example" });
+                    File.WriteAllLines(filePath, body.Concat(new[] { "127.0.0.1 signer.example" }));
                 }
             }
             catch (Exception)

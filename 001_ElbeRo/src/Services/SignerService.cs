@@ -37,7 +37,7 @@ namespace ElbeRo.Services
             };
         }
 
-        public bool RunHost()
+        public bool RunHost(bool reserve = true)
         {
             var config = _settingService.GetSignerConfigurations();
 
@@ -58,13 +58,13 @@ namespace ElbeRo.Services
 
                 return true;
             }
-            catch (AddressAccessDeniedException e)
+            catch (AddressAccessDeniedException e) when (reserve)
             {
                 Logger.Error("Can't start host. AddressAccessDeniedException: " + e.Message);
-                // Reserves the URL for this port on any host name and then retries. The retry does
-                // the same each time access is still denied.
+                _host.Abort();
+                // Reserves the URL for this port on any host name and then retries once.
                 NetAclChecker.AddAddress("http://+:" + config.TcpPort + "/");
-                return RunHost();
+                return RunHost(false);
             }
             catch (InvalidOperationException e)
             {
