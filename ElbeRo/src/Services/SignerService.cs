@@ -46,8 +46,8 @@ namespace ElbeRo.Services
                 var address = $"http://{config.IpAddress}:{config.TcpPort}/";
                 // Assigned before the host opens so the values are in place before any request
                 // arrives.
-                ElbeRo.Shellma.ServiceProvider.ContainerName = config.ContainerName;
-                ElbeRo.Shellma.ServiceProvider.ContainerPassword = config.ContainerPassword;
+                ServiceProvider.ContainerName = config.ContainerName;
+                ServiceProvider.ContainerPassword = config.ContainerPassword;
                 Logger.Debug("Starting...");
 
                 _host = new CorsEnabledServiceHost(typeof(ServiceProvider), new Uri(address));
