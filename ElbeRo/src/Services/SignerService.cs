@@ -110,8 +110,8 @@ namespace ElbeRo.Services
         public IEnumerable<string> GetContainers()
         {
             var containersList = new List<string>();
-            var providerNumber = 1;
-            var containerName = KeyContainer.GetContainers(providerNumber);
+            var flags = 1;
+            var containerName = KeyContainer.GetContainers(flags);
 
             // An empty or whitespace result means no container, and it is never added to the list.
             if (!string.IsNullOrWhiteSpace(containerName))
@@ -119,10 +119,10 @@ namespace ElbeRo.Services
                 containersList.Add(containerName);
             }
 
-            providerNumber = 2;
+            flags = 2;
             while (!string.IsNullOrWhiteSpace(containerName) && containerName.Length > 0)
             {
-                containerName = KeyContainer.GetContainers(providerNumber);
+                containerName = KeyContainer.GetContainers(flags);
 
                 if (!string.IsNullOrWhiteSpace(containerName))
                 {
@@ -133,9 +133,9 @@ namespace ElbeRo.Services
             return containersList;
         }
 
-        public string ChangeCertificate(string tmpContainerName)
+        public string ChangeCertificate(string containerName)
         {
-            var cert = KeyContainer.ExportCertificateData(tmpContainerName);
+            var cert = KeyContainer.ExportCertificateData(containerName);
             // A result of zero or one byte counts as no certificate.
             if (cert.Length <= 1)
                 return "Сертификат не найден";
